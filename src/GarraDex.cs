@@ -188,7 +188,7 @@ internal class BrightForm : Form {
         list.ResumeLayout();
         // Assigning these values can fire saveNight, which saves the settings and calls
         // Program.Plan during Reload.
-        var st = Settings.Load(); night.Checked = st.On; nVal.Value = st.Val; nFrom.Text = st.From; nTo.Text = st.To;
+        var st = Settings.Load(); nFrom.Text = st.From; nTo.Text = st.To; nVal.Value = st.Val; night.Checked = st.On;
         // Header 34 + rows + 60 for the empty-list message + preset bar 36 + night bar 34 + 6. For
         // example, two monitors give 34 + 56×3 + 36 + 34 + 6 = 278.
         Height = 34 + items.Sum(r => r.Height) + (Mons.Count == 0 ? 60 : 0) + 36 + 34 + 6;

@@ -266,7 +266,7 @@ static class Program {
         public Action<int> Hot;
 
         public HotWin() {
-            CreateHandle(new CreateParams());
+            CreateHandle(new CreateParams { Caption = "" });
         }
 
         protected override void WndProc(ref Message m) {
