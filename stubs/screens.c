@@ -171,7 +171,6 @@ int32_t QueryDisplayConfig(uint32_t flags, uint32_t *np, PATH_INFO *paths, uint3
         paths[i].tgt.tech = s[i].name[0] ? TECH_DISPLAYPORT : TECH_INTERNAL;
         paths[i].tgt.avail = 1;
         paths[i].flags = 1;
-        memset(&modes[2 * i], 0, 2 * sizeof *modes);
         modes[2 * i] = (MODE_INFO) { 2, i, ADAPTER, { 0 } };
         modes[2 * i + 1] = (MODE_INFO) { 1, TARGET_BASE + i, ADAPTER, { 0 } };
     }
