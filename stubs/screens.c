@@ -118,6 +118,11 @@ static void display_name(WCHAR *d, int i) {
 
 static int is(const Screen *s, const char *mode) { return strcmp(s->mode, mode) == 0; }
 
+/* The screens stand side by side, 1920x1080 each. */
+static RECT bounds(int i) { return (RECT) { i * 1920, 0, i * 1920 + 1920, 1080 }; }
+
+static uint32_t tech(const Screen *s) { return s->name[0] ? TECH_DISPLAYPORT : TECH_INTERNAL; }
+
 /* Index of the screen behind a handle that counts from base, or -1. */
 static int screen_of(void *h, intptr_t base, Screen *s, int *n) {
     intptr_t i = (intptr_t)h - base - 1;
@@ -133,7 +138,7 @@ BOOL EnumDisplayMonitors(void *hdc, void *clip, MonitorEnumProc proc, intptr_t d
     Screen s[MAX_SCREENS];
     int n = load(s);
     for (int i = 0; i < n; i++) {
-        RECT rc = { i * 1920, 0, i * 1920 + 1920, 1080 };
+        RECT rc = bounds(i);
         if (!proc((void *)(intptr_t)(i + 1), hdc, &rc, data)) break;
     }
     return 1;
@@ -143,8 +148,8 @@ BOOL GetMonitorInfoW(void *hmon, MONITORINFOEXW *mi) {
     Screen s[MAX_SCREENS];
     int n, i = screen_of(hmon, 0, s, &n);
     if (i < 0 || mi->cb != sizeof *mi) return 0;
-    mi->mon = (RECT) { i * 1920, 0, i * 1920 + 1920, 1080 };
-    mi->work = (RECT) { i * 1920, 0, i * 1920 + 1920, 1040 };
+    mi->mon = mi->work = bounds(i);
+    mi->work.b -= 40;
     mi->flags = i == 0;
     display_name(mi->dev, i);
     return 1;
@@ -168,7 +173,7 @@ int32_t QueryDisplayConfig(uint32_t flags, uint32_t *np, PATH_INFO *paths, uint3
         paths[i].tgt.adapter = ADAPTER;
         paths[i].tgt.id = TARGET_BASE + i;
         paths[i].tgt.modeIdx = 2 * i + 1;
-        paths[i].tgt.tech = s[i].name[0] ? TECH_DISPLAYPORT : TECH_INTERNAL;
+        paths[i].tgt.tech = tech(&s[i]);
         paths[i].tgt.avail = 1;
         paths[i].flags = 1;
         modes[2 * i] = (MODE_INFO) { 2, i, ADAPTER, { 0 } };
@@ -190,7 +195,7 @@ int32_t DisplayConfigGetDeviceInfo(HEADER *h) {
         TARGET_NAME *t = (TARGET_NAME *)h;
         uint32_t i = h->id - TARGET_BASE;
         t->flags = s[i].name[0] ? 1 : 0;
-        t->tech = s[i].name[0] ? TECH_DISPLAYPORT : TECH_INTERNAL;
+        t->tech = tech(&s[i]);
         t->mfg = 0x4744;
         t->prod = (uint16_t)i;
         t->conn = i;

@@ -25,9 +25,8 @@ public sealed class RunningProgram : IDisposable {
     public Exception Failure;
 
     public RunningProgram() {
-        int now = DateTime.Now.Hour * 60 + DateTime.Now.Minute;
-        From = Logic.Hm((now + 1380) % 1440);
-        To = Logic.Hm((now + 60) % 1440);
+        From = Stand.Hm(-60);
+        To = Stand.Hm(60);
         Settings.Save(true, 25, From, To);
         Thread = new Thread(() => {
             try {
@@ -53,11 +52,19 @@ public sealed class RunningProgram : IDisposable {
     }
 
     public void Click(string menuItem) {
-        Ui(() => { Tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == menuItem).PerformClick(); return 0; });
+        Ui(() => Tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == menuItem).PerformClick());
+    }
+
+    public void Preset(string text) {
+        Ui(() => Stand.Controls(Form).OfType<Button>().Single(b => b.Text == text).PerformClick());
     }
 
     public T Ui<T>(Func<T> f) {
         return (T)Form.Invoke(f);
+    }
+
+    public void Ui(Action a) {
+        Form.Invoke(a);
     }
 
     public string PercentText(string row) {
@@ -102,16 +109,15 @@ public class ProgramTests : IClassFixture<RunningProgram> {
         Assert.Equal(new[] { 25, 25 }, run.Screens.Raw);
 
         // The window moves past the current time; Plan, which the timer runs, then restores by name.
-        int now = DateTime.Now.Hour * 60 + DateTime.Now.Minute;
-        Settings.Save(true, 25, Logic.Hm((now + 60) % 1440), Logic.Hm((now + 120) % 1440));
-        run.Ui(() => { Program.Plan(); return 0; });
+        Settings.Save(true, 25, Stand.Hm(60), Stand.Hm(120));
+        run.Ui(Program.Plan);
         Stand.WaitFor(() => run.Screens.Raw.SequenceEqual(new[] { 70, 24 }));
     }
 
     [Fact]
     public void PanelSetsOneScreenOrEveryScreenAndMarksOneThatCantBeSet() {
         run.Screens.Write("Desk\tddc\t0\t100\t70", "Side\tvcp\t0\t80\t32", "Old\tro\t0\t100\t20");
-        run.Ui(() => { run.Form.Reload(); return 0; });
+        run.Ui(run.Form.Reload);
         Assert.Equal("43%", run.PercentText("☀ ぜんぶいっしょに"));
         Assert.Equal("40%", run.PercentText("🖥 Side"));
 
@@ -125,12 +131,12 @@ public class ProgramTests : IClassFixture<RunningProgram> {
         Stand.WaitFor(() => run.PercentText("🖥 Old") == "×" && run.Screens.Raw[1] == 48);
         Assert.Equal(new[] { 70, 48, 20 }, run.Screens.Raw);
 
-        run.Ui(() => { Stand.Controls(run.Form).OfType<Button>().Single(b => b.Text == "100%").PerformClick(); return 0; });
+        run.Preset("100%");
         Stand.WaitFor(() => run.PercentText("🖥 Old") == "×" && run.Screens.Raw[1] == 80);
         Assert.Equal(new[] { 100, 80, 20 }, run.Screens.Raw);
 
         run.Screens.Write();
-        run.Ui(() => { run.Form.Reload(); return 0; });
+        run.Ui(run.Form.Reload);
         Assert.True(run.Ui(() => Stand.Controls(run.Form).Any(c => c.Text.StartsWith("明るさを変えられるモニターが見つかりません"))));
     }
 
@@ -138,7 +144,7 @@ public class ProgramTests : IClassFixture<RunningProgram> {
     public void HotkeysStepEveryScreenFromTheAverageAndTheOsdSaysSo() {
         Func<string> osd = () => run.Ui(() => Application.OpenForms.OfType<Osd>().Select(o => o.Controls[0].Text).FirstOrDefault());
         // A hidden panel rereads the screens at each key.
-        run.Ui(() => { run.Form.Toggle(); return 0; });
+        run.Ui(run.Form.Toggle);
         run.Screens.Write("Desk\tddc\t0\t100\t70", "Side\tvcp\t0\t100\t24");
         Key("ctrl+alt+Prior");
         Stand.WaitFor(() => run.Screens.Raw.SequenceEqual(new[] { 50, 50 }) && osd() == "☀ 50%");
@@ -157,7 +163,7 @@ public class ProgramTests : IClassFixture<RunningProgram> {
         Thread.Sleep(300);
         run.Click("☀ 開く");
         Assert.True(run.Ui(() => run.Form.Visible));
-        run.Ui(() => { Stand.Controls(run.Form).OfType<Button>().Single(b => b.Text == "60%").PerformClick(); return 0; });
+        run.Preset("60%");
         Stand.WaitFor(() => run.Ui(() => run.Tray.Text) == "ネコ明るさ 60% / 60%");
 
         Func<object> runValue = () => Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run").GetValue("GarraDex");
@@ -179,8 +185,7 @@ public class TrayStartTests {
     [Fact]
     public void TrayStartSetsTheScreensButShowsNoPanel() {
         using (Screens screens = new Screens("Tray Desk\tddc\t0\t100\t70")) {
-            int now = DateTime.Now.Hour * 60 + DateTime.Now.Minute;
-            Settings.Save(true, 25, Logic.Hm((now + 1380) % 1440), Logic.Hm((now + 60) % 1440));
+            Settings.Save(true, 25, Stand.Hm(-60), Stand.Hm(60));
             using (Process p = Process.Start(new ProcessStartInfo("mono", "\"" + typeof(Logic).Assembly.Location + "\" --tray") { UseShellExecute = false })) {
                 try {
                     // The night window shows that it has started; the panel would follow at once.

@@ -41,6 +41,11 @@ sealed class Screens : IDisposable {
 }
 
 static class Stand {
+    /// <summary>The time of day some minutes from now, as the settings hold it.</summary>
+    public static string Hm(int minutesFromNow) {
+        return Logic.Hm((DateTime.Now.Hour * 60 + DateTime.Now.Minute + minutesFromNow + 1440) % 1440);
+    }
+
     public static void ClearSettings() {
         Registry.CurrentUser.DeleteSubKeyTree(@"Software\SolsavikTools", false);
     }
