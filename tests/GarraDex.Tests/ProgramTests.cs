@@ -122,7 +122,8 @@ public class ProgramTests : IClassFixture<RunningProgram> {
         Assert.Equal("40%", run.PercentText("🖥 Side"));
 
         run.Ui(() => Stand.RowOf(run.Form, "🖥 Desk").Bar.Value = 50);
-        Stand.WaitFor(() => run.Screens.Raw[0] == 50);
+        // The stand-in stores the value a moment before the program takes it as the screen's.
+        Stand.WaitFor(() => run.Ui(() => run.Form.Mons[0].Raw) == 50);
         Assert.Equal(new[] { 50, 32, 20 }, run.Screens.Raw);
         Assert.Equal("37%", run.PercentText("☀ ぜんぶいっしょに"));
 
