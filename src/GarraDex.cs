@@ -71,6 +71,7 @@ internal static class Sender {
 internal class Row : Panel {
     public readonly TrackBar Bar = new TrackBar();
     private readonly Label pct = new Label();
+    private ToolTip tip;
     /// <summary>
     /// While true, value changes update the % label but do not call onSet. This stops programmatic
     /// updates from sending to monitors again.
@@ -87,11 +88,12 @@ internal class Row : Panel {
         Bar.MouseWheel += delegate(object s, MouseEventArgs e) { ((HandledMouseEventArgs)e).Handled = true; Bar.Value = Logic.Step(Bar.Value, e.Delta); };
         pct.SetBounds(258, 28, 54, 20); pct.TextAlign = ContentAlignment.MiddleRight; pct.Font = new Font("Yu Gothic UI", 9.5f, FontStyle.Bold);
         Controls.Add(Bar); Controls.Add(pct);
+        Disposed += delegate { if (tip != null) tip.Dispose(); };
     }
     /// <summary>外から値を入れる（'Busy' のあいだは onSet を呼ばない）</summary>
     public void Show(int v) { Busy = true; Bar.Value = Logic.Clamp(v, 0, 100); pct.Text = Bar.Value + "%"; Busy = false; }
     /// <summary>このモニターは明るさを変えられない（パネルの「×」を付けて知らせる）</summary>
-    public void Fail() { pct.Text = "×"; var tip = new ToolTip(); tip.SetToolTip(pct, "このモニターは明るさを変えられませんでした（モニターのメニューで DDC/CI をオンに）"); }
+    public void Fail() { pct.Text = "×"; if (tip == null) tip = new ToolTip(); tip.SetToolTip(pct, "このモニターは明るさを変えられませんでした（モニターのメニューで DDC/CI をオンに）"); }
 }
 
 // ============================================================
@@ -158,6 +160,8 @@ internal class BrightForm : Form {
         // Releases the previous monitor list before enumerating again.
         Monitors.Release(Mons);
         try { Mons = Monitors.All(); } catch { Mons = new List<Mon>(); }
+        // The old rows are disposed, so their window handles don't stay behind on every open.
+        while (list.Controls.Count > 0) list.Controls[0].Dispose();
         list.SuspendLayout(); list.Controls.Clear(); rows.Clear(); allRow = null;
         var items = new List<Row>();
         if (Mons.Count > 1) {

@@ -187,21 +187,22 @@ static class Program {
 
     /// <summary>
     /// Applies the dim window and schedules the next check. Stopping the timer first leaves only
-    /// one pending tick. If the schedule is off or a time fails to parse, it returns with the timer
-    /// stopped.
+    /// one pending tick. If the schedule is off or a time fails to parse, it brings back the day
+    /// values of a dim in effect and returns with the timer stopped.
     /// </summary>
     public static void Plan() {
         plan.Stop();
         Settings.St st = Settings.Load();
         int from = Logic.ParseHm(st.From);
         int to = Logic.ParseHm(st.To);
-        if (!st.On || from < 0 || to < 0) return;
+        bool off = !st.On || from < 0 || to < 0;
+        if (off && dayVals == null) return;
 
         DateTime now = DateTime.Now;
         int nowMin = now.Hour * 60 + now.Minute;
         if (!form.Visible) form.Reload();
 
-        if (Logic.InRange(nowMin, from, to)) {
+        if (!off && Logic.InRange(nowMin, from, to)) {
             // Daytime values are saved only on entering the window. Later ticks inside it must not
             // overwrite them with dimmed values.
             if (dayVals == null) {
@@ -217,6 +218,7 @@ static class Program {
             }
             dayVals = null;
         }
+        if (off) return;
         // The next tick lands one second into the next boundary minute, and never less than a
         // minute away. At 21:58:20 with from 22:00: 2*60000 - 20000 + 1000 = 101000 ms, which
         // fires at 22:00:01.

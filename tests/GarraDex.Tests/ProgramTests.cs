@@ -108,6 +108,12 @@ public class ProgramTests : IClassFixture<RunningProgram> {
         Assert.Equal(new object[] { true, 25, run.From, run.To }, new object[] { st.On, st.Val, st.From, st.To });
         Assert.Equal(new[] { 25, 25 }, run.Screens.Raw);
 
+        // Turned off in the panel inside the window, the day values come back; turned on, it dims again.
+        run.Ui(() => Stand.Controls(run.Form).OfType<CheckBox>().Single().Checked = false);
+        Stand.WaitFor(() => run.Ui(() => run.Form.Mons.Select(m => m.Raw).SequenceEqual(new[] { 70, 24 })));
+        run.Ui(() => Stand.Controls(run.Form).OfType<CheckBox>().Single().Checked = true);
+        Stand.WaitFor(() => run.Screens.Raw.SequenceEqual(new[] { 25, 25 }));
+
         // The window moves past the current time; Plan, which the timer runs, then restores by name.
         Settings.Save(true, 25, Stand.Hm(60), Stand.Hm(120));
         run.Ui(Program.Plan);
