@@ -18,7 +18,7 @@ internal static class Sender {
     /// </summary>
     private static readonly Dictionary<Mon, int> want = new Dictionary<Mon, int>();
     private static readonly AutoResetEvent ev = new AutoResetEvent(false);
-    public static System.Action<Mon, bool> Done; // 結果を返す（失敗のとき false）
+    public static Action<Mon, bool> Done; // 結果を返す（失敗のとき false）
 
     /// <summary>
     /// One background sender thread for the whole process. IsBackground lets the app exit without
@@ -45,7 +45,7 @@ internal static class Sender {
             lock (want) {
                 has = want.Count > 0;
                 if (has) {
-                    var e = Enumerable.First(want);
+                    var e = want.First();
                     m = e.Key; v = e.Value; want.Remove(m);
                 }
             }
@@ -115,8 +115,8 @@ internal class BrightForm : Form {
     public BrightForm() {
         Text = "ネコ明るさ";
         FormBorderStyle = FormBorderStyle.None; ShowInTaskbar = false; TopMost = true; StartPosition = FormStartPosition.Manual;
-        BackColor = Paper; this.Font = new Font("Yu Gothic UI", 9.5f);
-        this.AutoScaleDimensions = new SizeF(96f, 96f); this.AutoScaleMode = AutoScaleMode.Dpi;
+        BackColor = Paper; Font = new Font("Yu Gothic UI", 9.5f);
+        AutoScaleDimensions = new SizeF(96f, 96f); AutoScaleMode = AutoScaleMode.Dpi;
         ClientSize = new Size(320, 300); KeyPreview = true;
 
         var head = new Panel { Dock = DockStyle.Top, Height = 34, BackColor = Amber };
@@ -136,7 +136,7 @@ internal class BrightForm : Form {
         var nightBar = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 34, Padding = new Padding(8, 6, 0, 0), BackColor = Paper };
         night.Text = "夜は自動で"; night.AutoSize = true;
         nVal.Minimum = 0; nVal.Maximum = 100; nVal.Width = 46;
-            nFrom.Width = 44; nTo.Width = 44;
+        nFrom.Width = 44; nTo.Width = 44;
         nightBar.Controls.AddRange(new Control[] { night, nVal, new Label { Text = "%", AutoSize = true, Margin = new Padding(0, 4, 4, 0) }, nFrom, new Label { Text = "〜", AutoSize = true, Margin = new Padding(0, 4, 0, 0) }, nTo });
         EventHandler saveNight = delegate { Settings.Save(night.Checked, (int)nVal.Value, nFrom.Text, nTo.Text); Program.Plan(); };
         // The time boxes save on Leave rather than per keystroke, so half-typed times are not
