@@ -174,12 +174,11 @@ internal class BrightForm : Form {
             items.Add(allRow);
         }
         foreach (var m in Mons) {
-            var mm = m;
             var row = new Row("🖥 " + m.Name, false, v => {
-                Sender.Put(mm, v);
+                Sender.Put(m, v);
                 // Uses v for the moved monitor in place of its Percent when averaging, then shows
                 // the result on the "all" row without feeding it back.
-                if (allRow != null) allRow.Show(Logic.Average(Mons.Select(x => x == mm ? v : x.Percent).ToList()));
+                if (allRow != null) allRow.Show(Logic.Average(Mons.Select(x => x == m ? v : x.Percent).ToList()));
             });
             row.Show(m.Percent); rows[m] = row; items.Add(row);
         }
