@@ -160,9 +160,11 @@ internal class BrightForm : Form {
         // Releases the previous monitor list before enumerating again.
         Monitors.Release(Mons);
         try { Mons = Monitors.All(); } catch { Mons = new List<Mon>(); }
-        // The old rows are disposed, so their window handles don't stay behind on every open.
+        list.SuspendLayout();
+        // The old rows are disposed, which also takes them out of the list, so their window
+        // handles don't stay behind on every open.
         while (list.Controls.Count > 0) list.Controls[0].Dispose();
-        list.SuspendLayout(); list.Controls.Clear(); rows.Clear(); allRow = null;
+        rows.Clear(); allRow = null;
         var items = new List<Row>();
         if (Mons.Count > 1) {
             // The "all" row moves every monitor through Logic.Shift. Row.Show sets Busy, so the
